@@ -58,6 +58,7 @@ namespace RingCentralRealtime.Tests
 		{
 			var log = new StringWriter();
 			Console.SetOut(log);
+			Func<string> logged = () => { lock (Console.Out) return log.ToString(); };
 			var notifications = ((IRealtimeAgent)CreateAgent("dcg-with-token")).Notifications;
 			var first = new ConcurrentQueue<string>();
 			var second = new ConcurrentQueue<string>();
@@ -76,13 +77,13 @@ namespace RingCentralRealtime.Tests
 			subscription.Dispose();
 			await publishEvent("101", "NoCall");
 			await publishEvent("102", "NoCall");
-			await Until(() => second.Count == 2 && log.ToString().Contains("Null data returned"));
+			await Until(() => second.Count == 2 && logged().Contains("Null data returned"));
 			await Task.Delay(200);
 
 			Assert.Equal(new[] { "Ringing" }, first);
 			Assert.Equal(new[] { "CallConnected", "NoCall" }, second);
-			Assert.Contains("Error encountered when deserializing data for topic: extensionPresence", log.ToString());
-			Assert.Contains("Null data returned for topic: extensionPresence", log.ToString());
+			Assert.Contains("Error encountered when deserializing data for topic: extensionPresence", logged());
+			Assert.Contains("Null data returned for topic: extensionPresence", logged());
 		}
 
 		[Fact]
