@@ -15,9 +15,9 @@ namespace RingCentralRealtime
 		private readonly IConnectionMultiplexer connection;
 		private readonly IRealtimeContextLogger logger;
 
-		private bool extensionPresenseSubscribed = false;
+		private bool extensionPresenceSubscribed = false;
 		private ImmutableDictionary<string, ImmutableHashSet<Action<ExtensionPresenceEvent>>> extensionPresenceHandlerMap = ImmutableDictionary<string, ImmutableHashSet<Action<ExtensionPresenceEvent>>>.Empty;
-		private readonly object extensionPresenseSubscribeLock = new object();
+		private readonly object extensionPresenceSubscribeLock = new object();
 
 		public NotificationsConnection(IRealtimeContextLogger logger, IConnectionMultiplexer connection)
 		{
@@ -28,16 +28,16 @@ namespace RingCentralRealtime
 
 		public IDisposable SubscribeToExtensionPresence(string extensionId, Action<ExtensionPresenceEvent> handler)
 		{
-			EnsureExtensionPresenseSubscriptionExists();
+			EnsureExtensionPresenceSubscriptionExists();
 			extensionPresenceHandlerMap = AddHandlerToHandlerMap(extensionPresenceHandlerMap, extensionId, handler);
 			return CreateExtensionPresenceSubscriptionReceipt(extensionId, handler);
 		}
 
-		private void EnsureExtensionPresenseSubscriptionExists()
+		private void EnsureExtensionPresenceSubscriptionExists()
 		{
-			lock (extensionPresenseSubscribeLock)
+			lock (extensionPresenceSubscribeLock)
 			{
-				if (!extensionPresenseSubscribed)
+				if (!extensionPresenceSubscribed)
 				{
 					CreateExtensionPresenceSubscription();
 				}
@@ -48,7 +48,7 @@ namespace RingCentralRealtime
 		{
 			var subscriber = connection.GetSubscriber();
 			subscriber.Subscribe(SubscriptionType_ExtensionPresence, ExtensionPresenceMessageHandler);
-			extensionPresenseSubscribed = true;
+			extensionPresenceSubscribed = true;
 		}
 
 		private IDisposable CreateExtensionPresenceSubscriptionReceipt(string extensionId, Action<ExtensionPresenceEvent> handler)
