@@ -82,11 +82,11 @@ namespace RingCentralRealtime
 
 		private static ImmutableDictionary<string, ImmutableHashSet<Action<T>>> AddHandlerToHandlerMap<T>(ImmutableDictionary<string, ImmutableHashSet<Action<T>>> handlerMap, string key, Action<T> handler)
 		{
-			if (!handlerMap.TryGetValue(key, out var list))
+			if (!handlerMap.TryGetValue(key, out var handlers))
 			{
-				list = ImmutableHashSet<Action<T>>.Empty;
+				handlers = ImmutableHashSet<Action<T>>.Empty;
 			}
-			return handlerMap.SetItem(key, list.Add(handler));
+			return handlerMap.SetItem(key, handlers.Add(handler));
 		}
 
 
